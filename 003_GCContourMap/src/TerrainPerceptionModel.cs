@@ -56,7 +56,7 @@ public sealed class TerrainField
     };
 
     // Derived features: river path, peaks and cliffs.
-    public List<(double U, double V)> River { get; } = new();
+    public List<(double u, double v)> River { get; } = new();
     public List<(double U, double V, float H)> Peaks { get; } = new();
     public List<(double U, double V)> Cliffs { get; } = new();
 
@@ -515,7 +515,7 @@ public sealed class TerrainField
     }
 
     // Marching squares -> chains of (u, v) vertices per isoline.
-    public List<List<(double U, double V)>> ExtractContour(float level)
+    public List<List<(double u, double v)>> ExtractContour(float level)
     {
         var segments = new List<(double U0, double V0, double U1, double V1)>();
         int n = Size;
