@@ -13,9 +13,8 @@ public static class TerrainAnalyzer
     {
         // 已有预设标记时直接返回
         var tag = field.TagAt(u, v);
-        // A preset tag overrides every derived test below; Slope doubles as the "no preset" value,
-        // so a point can never be preset to Slope and still skip the analysis.
-        if (tag != TerrainFeature.Slope) return tag;
+        // A preset tag overrides every derived test below; TagAt gives None where no tag matches.
+        if (tag != TerrainFeature.None) return tag;
 
         // h is sampled but not used by any later test in this method.
         float h = field.SampleSmooth(u, v);
