@@ -157,10 +157,9 @@ public sealed class EarthView : Control
         // The north pole leans toward where the Sun stands at 夏至, the same way all year.
         double s = OrbitAngle(SummerSolstice), tilt = AxialTilt * Math.PI / 180;
         double nx = -Math.Cos(s) * Math.Sin(tilt), ny = -Math.Sin(s) * Math.Sin(tilt), nz = Math.Cos(tilt);
-        var axis = Screen(nx, ny, nz);
-        var axisPen = new Pen(new SolidColorBrush(Colors.White), 1.6);
-        dc.DrawLine(axisPen, c - axis * r * 1.5, c + axis * r * 1.5);
-        Text(dc, "N", (c + axis * r * 1.5).X, (c + axis * r * 1.5).Y - 18, 12, Colors.White);
+        var axis = Screen(nx, ny, nz) * r * 1.5;
+        dc.DrawLine(new Pen(new SolidColorBrush(Colors.White), 1.6), c - axis, c + axis);
+        Text(dc, "N", (c + axis).X, (c + axis).Y - 18, 12, Colors.White);
 
         // Equator basis e1, e2 ⟂ n, with e1 × e2 = n: the angle grows west to east.
         double l = Math.Sqrt(nx * nx + ny * ny);

@@ -129,6 +129,7 @@ public sealed class ContourPage : IDisposable
         Dock(Side(flow, observe), Avalonia.Controls.Dock.Left);
         Dock(Side(landforms, features, rules), Avalonia.Controls.Dock.Right);
         _root.Children.Add(_view);
+        ShowObserve();
         Refresh();
         return _root;
     }
@@ -159,6 +160,7 @@ public sealed class ContourPage : IDisposable
         _landform = kind;
         _view.SetField(new TerrainField(kind));
         _view.ShowContourPattern();
+        ShowObserve();
         Refresh();
     }
 
@@ -166,6 +168,7 @@ public sealed class ContourPage : IDisposable
     {
         _landform = null;
         _view.SetField(new TerrainField());
+        ShowObserve();
         Reset();
     }
 
@@ -188,7 +191,7 @@ public sealed class ContourPage : IDisposable
         foreach (var (f, row) in _features) row.Background = f == feature ? Marked : null;
     }
 
-    /// <summary>Brings every label, mark and panel in line with the view's state.</summary>
+    /// <summary>Brings every label and mark in line with the view's state.</summary>
     private void Refresh()
     {
         _play.Content = T(_view.IsPlaying ? "btn.pause" : _finished ? "btn.replay" : "btn.play");
@@ -208,7 +211,11 @@ public sealed class ContourPage : IDisposable
         }
         _flowDesc.Text = T($"flow.desc.{step}");
         _progress.Value = _view.AnimationProgress;
+    }
 
+    /// <summary>The observe panel: the default texts, or the shown landform's.</summary>
+    private void ShowObserve()
+    {
         _observe.Children.Clear();
         var prefix = _landform is { } kind ? $"landform.{Key(kind)}" : "observe.default";
         _observe.Children.Add(Label(T(_landform is null ? prefix : prefix + ".summary"), 12));
