@@ -103,6 +103,8 @@ public sealed class TerrainField
             case TerrainKind.Plateau: BuildPlateau(); break;
             case TerrainKind.Plain: BuildPlain(); break;
         }
+        // The default tags mark the mountain layout; the other kinds have no preset tags.
+        if (kind != TerrainKind.Mountain) Tags.Clear();
         // BuildFeatures has to run after the height builders, because it reads Heights, MaxHeight
         // and MinHeight.
         BuildFeatures();

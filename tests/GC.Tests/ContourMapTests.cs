@@ -246,8 +246,9 @@ public class ContourMapTests
     public void Terrain_field_gives_levels_at_its_interval_and_closed_contours_at_their_height()
     {
         Assert.Equal(Enumerable.Range(0, 14).Select(i => i * 100f), new TerrainField().ContourLevels());
-        var hill = new TerrainField(TerrainKind.Hill).ContourLevels();
-        Assert.Equal(Enumerable.Range(6, 15).Select(i => i * 10f), hill);
+        var hill = new TerrainField(TerrainKind.Hill);
+        Assert.Equal(Enumerable.Range(6, 15).Select(i => i * 10f), hill.ContourLevels());
+        Assert.Equal(TerrainFeature.None, hill.TagAt(0.34, 0.34));
 
         var peak = new TerrainField(LandformKind.Peak);
         var ring = Assert.Single(peak.ExtractContour(600));
