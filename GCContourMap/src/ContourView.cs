@@ -82,7 +82,7 @@ public sealed partial class ContourView : Control
         // The packed 24-bit RGB key is unique per snapped colour, because each channel fits in 8
         // bits.
         int key = (r << 16) | (g << 8) | b;
-        if (_brushCache.TryGetValue(key, out var b0)) return b0;
+        if (_brushCache.TryGetValue(key, out var cached)) return cached;
         var brush = new SolidColorBrush(Color.FromRgb((byte)r, (byte)g, (byte)b));
         _brushCache[key] = brush;
         return brush;
@@ -105,7 +105,8 @@ public sealed partial class ContourView : Control
         ClipToBounds = true;
         RebuildContours();
         // Each tick is about 28 ms and adds 0.0105 to the progress. A step therefore lasts about
-        // 96 ticks, roughly 2.7 s. The timer is created stopped and starts only in Play.
+        // 96 ticks, roughly 2.7 s. This constructor starts the timer; OnTick does nothing while
+        // not playing.
         _timer = new DispatcherTimer(TimeSpan.FromMilliseconds(28), DispatcherPriority.Render, OnTick);
     }
 
@@ -495,7 +496,7 @@ public sealed partial class ContourView : Control
 
         // 2) Build filled quads and sort back→front for painter's algorithm.
         const int grid = 62;
-        var quads = new List<(Point p0, Point p1, Point p2, Point p3, double depth, double z, double u, (double v, double nx, double ny) rest)>();
+        var quads = new List<(Point p0, Point p1, Point p2, Point p3, double depth, double z, double u, double v, double nx, double ny)>();
         for (int j = 0; j < grid; j++)
             for (int i = 0; i < grid; i++)
             {
@@ -526,7 +527,7 @@ public sealed partial class ContourView : Control
                 // edges. The result is in height units per cell, not per unit of u or v.
                 double slopeX = (z10 + z11 - (z00 + z01)) * 0.5;
                 double slopeY = (z01 + z11 - (z00 + z10)) * 0.5;
-                quads.Add((pA, pB, pC, pD, depth, avgZ, (u0 + u1) / 2, ((v0 + v1) / 2, slopeX, slopeY)));
+                quads.Add((pA, pB, pC, pD, depth, avgZ, (u0 + u1) / 2, (v0 + v1) / 2, slopeX, slopeY));
             }
         // Painter's algorithm: sorted by ascending depth so nearer quads paint last. This assumes
         // a smaller z means farther away under the chosen pitch.
@@ -540,8 +541,8 @@ public sealed partial class ContourView : Control
             else (baseR, baseG, baseB) = TerrainAnalyzer.ColorForHeightSmooth((float)q.z);
 
             // Slope-shade: dot(surface normal, sun direction) with unit Z exaggeration.
-            double dzdx = -q.rest.nx / range * 2.2;
-            double dzdy = -q.rest.ny / range * 2.2;
+            double dzdx = -q.nx / range * 2.2;
+            double dzdy = -q.ny / range * 2.2;
             double len = Math.Sqrt(dzdx * dzdx + dzdy * dzdy + 1);
             const double sunX = -0.55, sunY = -0.42, sunZ = 0.72;
             double lambert = (dzdx * sunX + dzdy * sunY + sunZ) / len;
@@ -557,7 +558,7 @@ public sealed partial class ContourView : Control
             FillQuad(dc, brush, q.p0, q.p1, q.p2, q.p3);
             // Recorded in the same back-to-front order as painted. Only (u, v) of the cell centre
             // is kept.
-            _hitQuads.Add((q.p0, q.p1, q.p2, q.p3, q.u, q.rest.v));
+            _hitQuads.Add((q.p0, q.p1, q.p2, q.p3, q.u, q.v));
         }
 
         // 3) Step-specific overlays.
@@ -578,9 +579,9 @@ public sealed partial class ContourView : Control
             float h = Field.SampleSmooth(_hoverU, _hoverV);
             var (hp, _) = Project(_hoverU, _hoverV, h, size);
             dc.DrawEllipse(new SolidColorBrush(Colors.White), new Pen(new SolidColorBrush(CAccent), 2), hp, 5, 5);
-            var insight = new Point(hp.X, hp.Y + 26);
-            dc.DrawLine(new Pen(new SolidColorBrush(CAccent), 1.5), hp, insight);
-            Text(dc, $"{(int)h} m", insight.X, insight.Y + 2, 11.5, Colors.White, bold: true, align: TextAlignment.Center);
+            var leaderEnd = new Point(hp.X, hp.Y + 26);
+            dc.DrawLine(new Pen(new SolidColorBrush(CAccent), 1.5), hp, leaderEnd);
+            Text(dc, $"{(int)h} m", leaderEnd.X, leaderEnd.Y + 2, 11.5, Colors.White, bold: true, align: TextAlignment.Center);
         }
 
         DrawStepBadge(dc, size);
@@ -664,7 +665,7 @@ public sealed partial class ContourView : Control
     {
         // The clamp keeps the plane and its label inside the height range even if progress drifts
         // outside 0..1.
-        float lv = (float)Math.Clamp(CurrentCutLevel, Field.MinHeight, Field.MaxHeight);
+        float lv = Math.Clamp(CurrentCutLevel, Field.MinHeight, Field.MaxHeight);
 
         // Full horizontal plane at cut level.
         var outer = new[] { (0.0, 0.0), (1.0, 0.0), (1.0, 1.0), (0.0, 1.0) }
@@ -700,19 +701,19 @@ public sealed partial class ContourView : Control
             others.Add(lv);
         // At least one line is always shown, even at progress 0. Lines are revealed
         // proportionally: with 10 levels, _anim 0.35 shows 4.
-        int halosToShow = Math.Max(1, (int)Math.Ceiling(_anim * others.Count));
-        for (int i = 0; i < Math.Min(others.Count, halosToShow); i++)
+        int linesToShow = Math.Max(1, (int)Math.Ceiling(_anim * others.Count));
+        for (int i = 0; i < Math.Min(others.Count, linesToShow); i++)
         {
             float lv = others[i];
             // Alpha fades from 240 for the top line toward 120 for lower ones, so the newest
             // additions look fainter.
-            byte a = (byte)(120 + 120 * (1 - (double)i / (double)others.Count));
+            byte a = (byte)(120 + 120 * (1 - (double)i / others.Count));
             DrawExactContour3D(dc, size, lv, new Pen(new SolidColorBrush(Color.FromArgb(a, 31, 209, 232)), 2.0));
         }
         // Halo: tint the plane of the newest line.
-        if (halosToShow > 0 && halosToShow <= others.Count)
+        if (linesToShow > 0 && linesToShow <= others.Count)
         {
-            float lv = others[halosToShow - 1];
+            float lv = others[linesToShow - 1];
             var frame = new[] { (0.0, 0.0), (1.0, 0.0), (1.0, 1.0), (0.0, 1.0) }
                 .Select(c => Project(c.Item1, c.Item2, lv, size).screen).ToArray();
             FillQuad(dc, new SolidColorBrush(Color.FromArgb(16, 31, 209, 232)), frame[0], frame[1], frame[2], frame[3]);
@@ -743,7 +744,7 @@ public sealed partial class ContourView : Control
         {
             // The drop height interpolates from lv (f=0) to MinHeight (f=1). For example, lv 800,
             // min 100, f 0.5 gives 450.
-            float drop = lv - (float)(lv - Field.MinHeight) * (float)f;
+            float drop = lv - (lv - Field.MinHeight) * (float)f;
             var contours = Field.ExtractContour(lv);
             foreach (var c in contours)
             {
@@ -810,8 +811,8 @@ public sealed partial class ContourView : Control
                 FillQuad(dc, new SolidColorBrush(Color.FromArgb(200, cr, cg, cb)), p0, p1, p2, p3);
             }
 
-    // Contour overlay on top (exaggerated) for reference.
-    var outlinePen = new Pen(new SolidColorBrush(Color.FromArgb(170, 26, 22, 16)), 1.0);
+        // Contour overlay on top (exaggerated) for reference.
+        var outlinePen = new Pen(new SolidColorBrush(Color.FromArgb(170, 26, 22, 16)), 1.0);
         // The cached _contours are used here, so they must match Field (see RebuildContours).
         foreach (var (_, contours) in _contours)
         {
@@ -839,13 +840,11 @@ public sealed partial class ContourView : Control
     /// </summary>
     private void DrawContourAtLevel3D(DrawingContext dc, Size size, float level, Pen pen)
     {
-        foreach (var (level0, contours) in _contours)
+        foreach (var (lv, contours) in _contours)
         {
-            float lv = level0;
-            var cs = contours;
             if (Math.Abs(lv - level) > Field.EffectiveInterval * 0.6f) continue;
 
-            foreach (var c in cs)
+            foreach (var c in contours)
             {
                 if (c.Count < 2) continue;
                 var geo = new StreamGeometry();
@@ -954,9 +953,9 @@ public sealed partial class ContourView : Control
 
         // This is the strip between the map and the outer margin, and it always stays below the
         // map.
-        Rect growth = new(bounds.X, map.Bottom, bounds.Width, bounds.Bottom - map.Bottom);
+        Rect profileStrip = new(bounds.X, map.Bottom, bounds.Width, bounds.Bottom - map.Bottom);
 
-        // ① Base map
+        // Base map
         const int N = 92;
         for (int j = 0; j < N; j++)
             for (int i = 0; i < N; i++)
@@ -983,7 +982,7 @@ public sealed partial class ContourView : Control
                         map.Width / N + 1, map.Height / N + 1));
             }
 
-        // ② Contours — every 500 m line is drawn as an index contour.
+        // Contours — every 500 m line is drawn as an index contour.
         if (_showContours)
             foreach (var (level, contours) in _contours)
             {
@@ -1006,7 +1005,7 @@ public sealed partial class ContourView : Control
                 }
             }
 
-        // ④ Elevation labels on index contours.
+        // Elevation labels on index contours.
         if (_showLabels)
             foreach (var (level, contours) in _contours)
             {
@@ -1023,7 +1022,7 @@ public sealed partial class ContourView : Control
                 }
             }
 
-        // ⑤ River
+        // River
         if (Field.River.Count > 1)
         {
             var geo = new StreamGeometry();
@@ -1038,7 +1037,7 @@ public sealed partial class ContourView : Control
             dc.DrawGeometry(null, river, geo);
         }
 
-        // ⑥ Peaks (only a few, so labels stay readable)
+        // Peaks (only a few, so labels stay readable)
         foreach (var (pu, pv, ph) in Field.Peaks.Take(4))
         {
             var p = P(pu, pv);
@@ -1055,7 +1054,7 @@ public sealed partial class ContourView : Control
         }
 
 
-        // ⑩ Cliffs
+        // Cliffs
         foreach (var (cu, cv) in Field.Cliffs.Take(40))
         {
             var p = P(cu, cv);
@@ -1074,7 +1073,7 @@ public sealed partial class ContourView : Control
             dc.DrawGeometry(null, new Pen(new SolidColorBrush(Color.Parse("#8B2E2E")), 1.4), geo);
         }
 
-        // ⑪ Hover
+        // Hover
         if (_hasHover)
         {
             var p = P(_hoverU, _hoverV);
@@ -1084,7 +1083,7 @@ public sealed partial class ContourView : Control
             dc.DrawEllipse(new SolidColorBrush(Colors.White), new Pen(new SolidColorBrush(CAccent), 2), p, 5, 5);
         }
 
-        // ⑨ Cartographic furniture
+        // Cartographic furniture
         DrawNorthArrow(dc, map);
         DrawScaleBar(dc, map);
 
@@ -1094,9 +1093,9 @@ public sealed partial class ContourView : Control
         else
             DrawLegend(dc, map);
 
-        // Profile only inside the growth area below the map.
-        if (growth.Height > 50)
-            DrawProfile(dc, growth, map);
+        // Profile only inside the strip below the map.
+        if (profileStrip.Height > 50)
+            DrawProfile(dc, profileStrip, map);
 
         // Neatline / map collar
         dc.DrawRectangle(null, new Pen(new SolidColorBrush(CLine), 1.2), map);
@@ -1239,20 +1238,20 @@ public sealed partial class ContourView : Control
     {
         // t: 0 = gentle, 1 = steep. Green → yellow → red.
         t = Math.Clamp(t, 0, 1);
-        byte r, gG;
+        byte r, g;
         if (t < 0.5)
         {
             double q = t / 0.5; // #4E9E46 → #E8E246
             r = (byte)(78 + 154 * q);
-            gG = (byte)(158 + 68 * q);
+            g = (byte)(158 + 68 * q);
         }
         else
         {
             double q = (t - 0.5) / 0.5; // #E8E246 → #C03946
             r = (byte)(232 - 40 * q);
-            gG = (byte)(226 - 169 * q);
+            g = (byte)(226 - 169 * q);
         }
-        return (r, gG, 70);
+        return (r, g, 70);
     }
 
     // ───────────────────────── Util ─────────────────────────
