@@ -468,32 +468,32 @@ public sealed class TerrainField
         if (Peaks.Count > 0)
         {
             var (topU, topV, _) = Peaks[0];
-            double cur = topU, cury = topV;
-            River.Add((cur, cury));
+            double curU = topU, curV = topV;
+            River.Add((curU, curV));
             // Each step looks at 16 directions at a radius of 0.012 and moves to the lowest sample
             // below the current height. The path is capped at 400 steps.
             for (int iter = 0; iter < 400; iter++)
             {
-                float hc = SampleSmooth(cur, cury);
+                float hc = SampleSmooth(curU, curV);
                 double bestU = 0, bestV = 0;
                 float bestH = hc;
                 bool moved = false;
                 for (int a = 0; a < 16; a++)
                 {
                     double ang = a * Math.PI * 2 / 16;
-                    double nu = cur + Math.Cos(ang) * 0.012, nvv = cury + Math.Sin(ang) * 0.012;
+                    double nu = curU + Math.Cos(ang) * 0.012, nv = curV + Math.Sin(ang) * 0.012;
                     // Probes outside the unit square are skipped. SampleSmooth would clamp them
                     // and report false heights at the edge.
-                    if (nu < 0 || nu > 1 || nvv < 0 || nvv > 1) continue;
-                    float hn = SampleSmooth(nu, nvv);
-                    if (hn < bestH) { bestH = hn; bestU = nu; bestV = nvv; moved = true; }
+                    if (nu < 0 || nu > 1 || nv < 0 || nv > 1) continue;
+                    float hn = SampleSmooth(nu, nv);
+                    if (hn < bestH) { bestH = hn; bestU = nu; bestV = nv; moved = true; }
                 }
                 // The walk stops in a pit where no neighbour is lower, and also near the map edge
                 // or within 20 m of the minimum height.
                 if (!moved) break;
-                cur = bestU; cury = bestV;
-                River.Add((cur, cury));
-                if (cur <= 0.001 || cur >= 0.999 || cury <= 0.001 || cury >= 0.999) break;
+                curU = bestU; curV = bestV;
+                River.Add((curU, curV));
+                if (curU <= 0.001 || curU >= 0.999 || curV <= 0.001 || curV >= 0.999) break;
                 if (bestH < MinHeight + 20) break;
             }
         }
