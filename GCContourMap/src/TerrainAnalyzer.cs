@@ -16,8 +16,6 @@ public static class TerrainAnalyzer
         // A preset tag overrides every derived test below; TagAt gives None where no tag matches.
         if (tag != TerrainFeature.None) return tag;
 
-        // h is sampled but not used by any later test in this method.
-        float h = field.SampleSmooth(u, v);
         // Order matters: the cliff test runs before the peak and saddle tests, so a steep point
         // near a summit reports Cliff rather than Peak.
         var grad = Gradient(field, u, v);
@@ -84,11 +82,11 @@ public static class TerrainAnalyzer
         float hc = f.SampleSmooth(u, v);
         float hl = f.SampleSmooth(u - step, v), hr = f.SampleSmooth(u + step, v);
         float hu = f.SampleSmooth(u, v - step), hd = f.SampleSmooth(u, v + step);
-        bool pairLR = hl > hc + 8f && hr > hc + 8f;   // 左右两侧更高
-        bool pairUD = hu < hc - 8f && hd < hc - 8f;   // 上下两侧更低
-        bool pairLR2 = hu > hc + 8f && hd > hc + 8f;  // 再换一对
-        bool pairUD2 = hl < hc - 8f && hr < hc - 8f;
-        return pairLR && pairUD || pairLR2 && pairUD2;
+        bool higherLR = hl > hc + 8f && hr > hc + 8f;   // 左右两侧更高
+        bool lowerUD = hu < hc - 8f && hd < hc - 8f;    // 上下两侧更低
+        bool higherUD = hu > hc + 8f && hd > hc + 8f;   // 再换一对
+        bool lowerLR = hl < hc - 8f && hr < hc - 8f;
+        return higherLR && lowerUD || higherUD && lowerLR;
     }
 
     /// <summary>
