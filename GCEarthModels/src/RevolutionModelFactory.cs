@@ -1,5 +1,3 @@
-using System;
-using System.Text.Json;
 using GC.ModelSdk;
 
 namespace GC.EarthModels;

@@ -1,5 +1,4 @@
 using GC.ModelSdk;
-using System;
 
 namespace GC.EarthModels;
 
